@@ -12,7 +12,7 @@ namespace CaldeBex.lib
     {
         private const string Creds = "YOUR_USERNAME:YOUR_PASSWORD";
 
-        private static string DefaultURL = "https://api.updates-host.example:4433";
+        private static string DefaultURL = Environment.GetEnvironmentVariable("VERSIONING_URL") ?? "https://api.updates-host.example:4433";
 
         private static string DefaultDEVUrl = "http://api.localhost";
 
