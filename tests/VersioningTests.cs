@@ -45,10 +45,6 @@ namespace CaldeBex.tests
     {
         private static readonly JToken App1 = JArray.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "apps.json")))[0];
 
-        public VersioningTests(ServerFixture server)
-        {
-        }
-
         [Fact]
         public void SetCurrentVersion_KnownApp_ServerAnswersSuccess()
         {
