@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -10,7 +11,7 @@ namespace CaldeBex.lib
 {
     public static class Versioning
     {
-        private const string Creds = "YOUR_USERNAME:YOUR_PASSWORD";
+        private static string Creds = Environment.GetEnvironmentVariable("VERSIONING_CREDS") ?? "YOUR_USERNAME:YOUR_PASSWORD";
 
         private static string DefaultURL = Environment.GetEnvironmentVariable("VERSIONING_URL") ?? "https://api.updates-host.example:4433";
 
@@ -28,7 +29,7 @@ namespace CaldeBex.lib
             {
                 using (var client = new HttpClient())
                 {
-                    string apiCall = DefaultURL + "/" + string.Format(setApplicationVersionAPI, appId, userId,  PCName, version);
+                    string apiCall = DefaultURL + "/" + string.Format(setApplicationVersionAPI, appId, Uri.EscapeDataString(userId),  Uri.EscapeDataString(PCName), Uri.EscapeDataString(version));
                     client.BaseAddress = new Uri(apiCall);
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Add("Authorization", creds);
@@ -86,9 +87,9 @@ namespace CaldeBex.lib
             {
                 using (var client = new HttpClient())
                 {
-                    string apiCall = DefaultURL + "/" + string.Format(checkForUpdateAPI, appId, yourVersion);
+                    string apiCall = DefaultURL + "/" + string.Format(checkForUpdateAPI, appId, Uri.EscapeDataString(yourVersion));
                     if (returnVals != -1)
-                        apiCall += "/" + returnVals;
+                        apiCall += returnVals;
                     client.BaseAddress = new Uri(apiCall);
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Add("Authorization", creds);
@@ -177,7 +178,7 @@ namespace CaldeBex.lib
                 Boolean.TryParse((string)results["Mandatory"], out tempMandatory);
                 this.Mandatory = tempMandatory;
                 DateTime tempDateReleased;
-                DateTime.TryParse((string)results["DateReleased"], out tempDateReleased);
+                DateTime.TryParse((string)results["DateReleased"], CultureInfo.InvariantCulture, DateTimeStyles.None, out tempDateReleased);
                 this.DateReleased = tempDateReleased;
                 this.AppName = (string)results["AppName"];
                 this.Notes = (string)results["Notes"];

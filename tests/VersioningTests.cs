@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -61,12 +62,15 @@ namespace CaldeBex.tests
         [Fact]
         public void UsingLatestVersion_WithReturnVals_GivesServerDetails()
         {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             var latest = Versioning.UsingLatestVersion(1, "1.0.0", 1);
+            CultureInfo.CurrentCulture = culture;
 
             Assert.Equal(1, latest.AppId);
             Assert.False(latest.UsingLatest);
             Assert.Equal((bool)App1["Mandatory"], latest.Mandatory);
-            Assert.Equal(DateTime.Parse((string)App1["DateReleased"]), latest.DateReleased);
+            Assert.Equal((DateTime)App1["DateReleased"], latest.DateReleased);
             Assert.Equal((string)App1["AppName"], latest.AppName);
             Assert.Equal((string)App1["Notes"], latest.Notes);
         }

@@ -20,8 +20,8 @@ app.Use(async (context, next) =>
         context.Response.StatusCode = 401;
 });
 
-// The client appends "/" + returnVals after the trailing slash; the answer always holds the details.
-app.MapGet("api/Applications/get/isLatestVersion/{appId}/{version}/{**returnVals}", (int appId, string version) =>
+// returnVals is optional; the answer always holds the details.
+app.MapGet("api/Applications/get/isLatestVersion/{appId}/{version}/{returnVals?}", (int appId, string version) =>
 {
     var a = Find(appId);
     if (a == null)
