@@ -48,10 +48,9 @@ namespace CaldeBex.lib
                 }
 
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 result = false;
-                var test = err.Message;
             }
             return result;
 
@@ -69,8 +68,7 @@ namespace CaldeBex.lib
 
         public static LatestVersion UsingLatestVersion(int appId, string yourVersion, int returnVals)
         {
-            var data = GetVersionDetails(appId, yourVersion, returnVals);
-            return data;
+            return GetVersionDetails(appId, yourVersion, returnVals);
         }
 
         private static LatestVersion GetVersionDetails(int appId, string yourVersion, int returnVals)
@@ -105,10 +103,9 @@ namespace CaldeBex.lib
                 }
 
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 results.UsingLatest = true;
-                var test = err.Message;
             }
             return results;
         }
@@ -139,10 +136,9 @@ namespace CaldeBex.lib
                 }
 
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 result = false;
-                var test = err.Message;
             }
             return result;
         }
